@@ -127,9 +127,12 @@ namespace System.Management.Automation
 
         #region Transport agents
 
+        /// <summary>
+        /// The list's root element; its document keeps the file's comments when it is saved.
+        /// </summary>
         private static XElement LoadAgents()
         {
-            return File.Exists(AgentListFile) ? XElement.Load(AgentListFile) : new XElement("TransportAgents");
+            return (File.Exists(AgentListFile) ? XDocument.Load(AgentListFile) : new XDocument(new XElement("TransportAgents"))).Root;
         }
 
         private static XElement FindAgent(XElement agents, string identity)
@@ -170,14 +173,14 @@ namespace System.Management.Automation
                 new XAttribute("Priority", agents.Elements("TransportAgent").Count() + 1),
                 new XAttribute("TransportAgentFactory", factory),
                 new XAttribute("AssemblyPath", assemblyPath)));
-            agents.Save(AgentListFile);
+            agents.Document.Save(AgentListFile);
         }
 
         private static void SetEnabled(string identity, bool enabled)
         {
             XElement agents = LoadAgents();
             FindAgent(agents, identity).SetAttributeValue("Enabled", enabled);
-            agents.Save(AgentListFile);
+            agents.Document.Save(AgentListFile);
         }
 
         /// <summary>
@@ -192,7 +195,7 @@ namespace System.Management.Automation
             foreach (XElement agent in agents.Elements("TransportAgent"))
                 agent.SetAttributeValue("Priority", priority++);
 
-            agents.Save(AgentListFile);
+            agents.Document.Save(AgentListFile);
         }
 
         /// <summary>
