@@ -141,6 +141,41 @@ namespace System.Management
         internal string Namespace { get; set; }
 
         #endregion
+
+        #region methods
+
+        /// <summary>
+        /// An empty parameter object; InvokeMethod reads the parameters the method takes.
+        /// </summary>
+        public ManagementBaseObject GetMethodParameters(string methodName)
+        {
+            return new ManagementBaseObject("__PARAMETERS");
+        }
+
+        /// <summary>
+        /// Runs the method on the repository instance this object was copied from (on the class
+        /// for a ManagementClass). The methods have no out parameters, so the result is null.
+        /// </summary>
+        /// <exception cref="ManagementException">The method or an object it names does not exist.</exception>
+        public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, InvokeMethodOptions options)
+        {
+            Bind();
+            Repository.InvokeMethod(Namespace, ClassName, _source, methodName, inParameters);
+            return null;
+        }
+
+        internal virtual void Bind()
+        {
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// Options of a method call.
+    /// </summary>
+    public class InvokeMethodOptions
+    {
     }
 
     /// <summary>
@@ -182,7 +217,7 @@ namespace System.Management
             return new ManagementObjectCollection(Repository.GetInstances(Namespace, ClassName));
         }
 
-        private void Bind()
+        internal override void Bind()
         {
             if (!_scope.IsConnected)
             {

@@ -43,7 +43,20 @@ namespace System.Management
             { "sint32", typeof(Int32) }, { "boolean", typeof(bool) },
         };
 
+        /// <summary>
+        /// EventObjectType of the cluster events, as TeltaTia's ObjectTypeEvent numbers them.
+        /// </summary>
+        private const UInt32 EventTypeGroup = 3;
+        private const UInt32 EventTypeResource = 4;
+
+        /// <summary>
+        /// State values of groups and resources.
+        /// </summary>
+        private const UInt32 StateOnline = 0;
+        private const UInt32 StateOffline = 1;
+
         private readonly object _sync = new object();
+        private readonly List<ManagementEventWatcher> _watchers = new List<ManagementEventWatcher>();
         private readonly HashSet<string> _machines = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, List<ManagementBaseObject>> _namespaces =
             new Dictionary<string, List<ManagementBaseObject>>(StringComparer.OrdinalIgnoreCase);
@@ -184,6 +197,175 @@ namespace System.Management
                 }
             }
             return result;
+        }
+
+        /// <summary>
+        /// Runs a cluster method on a stored instance (null for a method of the class itself) and
+        /// raises the cluster event of the change.
+        /// </summary>
+        /// <exception cref="ManagementException">The method, the instance or an object it names does not exist.</exception>
+        internal void InvokeMethod(string ns, string className, ManagementBaseObject target, string method, ManagementBaseObject inParams)
+        {
+            lock (_sync)
+            {
+                List<ManagementBaseObject> instances = _namespaces[ns];
+                if (target != null && !instances.Contains(target))
+                {
+                    throw new ManagementException("Not found: the object was deleted");
+                }
+
+                switch ((className + "." + method).ToLowerInvariant())
+                {
+                    case "mscluster_resourcegroup.bringonline":
+                        SetState(ns, target, StateOnline, "MSCluster_EventGroupStateChange", EventTypeGroup);
+                        break;
+                    case "mscluster_resourcegroup.takeoffline":
+                        SetState(ns, target, StateOffline, "MSCluster_EventGroupStateChange", EventTypeGroup);
+                        break;
+                    case "mscluster_resource.bringonline":
+                        SetState(ns, target, StateOnline, "MSCluster_EventResourceStateChange", EventTypeResource);
+                        break;
+                    case "mscluster_resource.takeoffline":
+                        SetState(ns, target, StateOffline, "MSCluster_EventResourceStateChange", EventTypeResource);
+                        break;
+                    case "mscluster_resource.createresource":
+                        string group = (string)Find(ns, "MSCluster_ResourceGroup", (string)inParams["Group"])["Name"];
+                        string name = (string)inParams["ResourceName"];
+                        if (TryFind(ns, "MSCluster_Resource", name) != null)
+                        {
+                            throw new ManagementException("The cluster resource already exists: " + name);
+                        }
+                        ManagementBaseObject resource = new ManagementBaseObject("MSCluster_Resource");
+                        resource["Name"] = name;
+                        resource["Type"] = (string)inParams["ResourceType"];
+                        resource["State"] = StateOffline;
+                        instances.Add(resource);
+                        AddAssociation(ns, "MSCluster_ResourceGroupToResource", "GroupComponent",
+                            Reference("MSCluster_ResourceGroup", group), "PartComponent", Reference("MSCluster_Resource", name));
+                        Raise(ns, "MSCluster_EventObjectAdd", name, EventTypeResource, StateOffline);
+                        break;
+                    case "mscluster_resource.deleteresource":
+                        // The resource goes with every association that refers to it.
+                        string deleted = NormalizeReference(Reference("MSCluster_Resource", (string)target["Name"]));
+                        instances.Remove(target);
+                        instances.RemoveAll(i => IsReferenceTo(i, deleted));
+                        Raise(ns, "MSCluster_EventObjectRemove", (string)target["Name"], EventTypeResource, (UInt32)target["State"]);
+                        break;
+                    case "mscluster_resource.addpossibleowner":
+                        string node = (string)Find(ns, "MSCluster_Node", (string)inParams["NodeName"])["Name"];
+                        AddAssociation(ns, "MSCluster_ResourceToPossibleOwner", "GroupComponent",
+                            Reference("MSCluster_Resource", (string)target["Name"]), "PartComponent", Reference("MSCluster_Node", node));
+                        break;
+                    case "mscluster_resource.adddependency":
+                        // The resource the method runs on comes to depend on the resource named.
+                        string antecedent = (string)Find(ns, "MSCluster_Resource", (string)inParams["Resource"])["Name"];
+                        AddAssociation(ns, "MSCluster_ResourceToDependentResource", "Antecedent",
+                            Reference("MSCluster_Resource", antecedent), "Dependent", Reference("MSCluster_Resource", (string)target["Name"]));
+                        break;
+                    default:
+                        throw new ManagementException("Method not found: " + className + "." + method);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Lets a watcher receive the events raised from now on.
+        /// </summary>
+        internal void Subscribe(ManagementEventWatcher watcher)
+        {
+            lock (_sync)
+            {
+                _watchers.Add(watcher);
+            }
+        }
+
+        internal void Unsubscribe(ManagementEventWatcher watcher)
+        {
+            lock (_sync)
+            {
+                _watchers.Remove(watcher);
+            }
+        }
+
+        private void SetState(string ns, ManagementBaseObject target, UInt32 state, string eventClass, UInt32 eventType)
+        {
+            if (!Equals(target["State"], state))
+            {
+                target["State"] = state;
+                Raise(ns, eventClass, (string)target["Name"], eventType, state);
+            }
+        }
+
+        /// <summary>
+        /// Hands a copy of the event to each watcher of its class in the namespace.
+        /// </summary>
+        private void Raise(string ns, string eventClass, string objectName, UInt32 objectType, UInt32 newState)
+        {
+            ManagementBaseObject evt = new ManagementBaseObject(eventClass);
+            evt["EventObjectName"] = objectName;
+            evt["EventObjectType"] = objectType;
+            evt["EventNewState"] = newState;
+            foreach (ManagementEventWatcher watcher in _watchers)
+            {
+                if (string.Equals(watcher.Namespace, ns, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(watcher.EventClass, eventClass, StringComparison.OrdinalIgnoreCase))
+                {
+                    ManagementBaseObject copy = new ManagementBaseObject(eventClass);
+                    evt.CopyTo(copy, null);
+                    watcher.Deliver(copy);
+                }
+            }
+        }
+
+        private void AddAssociation(string ns, string className, string role1, string ref1, string role2, string ref2)
+        {
+            foreach (ManagementBaseObject existing in Instances(ns, className))
+            {
+                if (Matches(existing, role1, ref1) && Matches(existing, role2, ref2))
+                {
+                    return;
+                }
+            }
+            ManagementBaseObject association = new ManagementBaseObject(className);
+            association[role1] = ref1;
+            association[role2] = ref2;
+            _namespaces[ns].Add(association);
+        }
+
+        /// <exception cref="ManagementException">No instance of the class has that name.</exception>
+        private ManagementBaseObject Find(string ns, string className, string name)
+        {
+            ManagementBaseObject found = TryFind(ns, className, name);
+            if (found == null)
+            {
+                throw new ManagementException("Not found: " + className + " " + name);
+            }
+            return found;
+        }
+
+        private ManagementBaseObject TryFind(string ns, string className, string name)
+        {
+            foreach (ManagementBaseObject stored in Instances(ns, className))
+            {
+                if (Matches(stored, "Name", name))
+                {
+                    return stored;
+                }
+            }
+            return null;
+        }
+
+        private static bool IsReferenceTo(ManagementBaseObject association, string normalizedReference)
+        {
+            foreach (string role in ReferenceProperties)
+            {
+                if (association.HasProperty(role) && string.Equals(NormalizeReference((string)association[role]),
+                    normalizedReference, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         private IEnumerable<ManagementBaseObject> Instances(string ns, string className)

@@ -9,8 +9,6 @@ using System.Management;
 
 namespace TeltaTia.ClusterManager
 {
-    public delegate void ResourceStateChangeEventHandler(object sender, EventResourceStateChange e);
-
     /// <summary>
     /// Looking for cluster objects simple to monitoring all status change.
     /// </summary>
@@ -1703,6 +1701,11 @@ namespace TeltaTia.ClusterManager
             List<TU> lstStatus = new List<TU>();
             try
             {
+                // Each item of the T[] property is mapped to TU as GetPropertyEnum maps one value.
+                foreach (T value in GetPropertyValue<T[]>(queryObj, namePropertye))
+                {
+                    lstStatus.Add((TU)System.Enum.ToObject(typeof(TU), value));
+                }
                 return lstStatus.ToArray();
             }
             catch

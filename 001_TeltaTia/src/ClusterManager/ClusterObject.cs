@@ -1,5 +1,27 @@
 namespace TeltaTia.ClusterManager
 {
+    using System.Management;
+
+    /// <summary>
+    /// Base of the cluster objects: the WMI instance read from root\MSCluster.
+    /// </summary>
+    public abstract class ClusterObject
+    {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="ClusterObject"/> class.
+        /// </summary>
+        /// <param name="instance">The WMI instance.</param>
+        protected ClusterObject(ManagementObject instance)
+        {
+            Instance = instance;
+        }
+
+        /// <summary>
+        /// The WMI instance; its methods act on the cluster object.
+        /// </summary>
+        public ManagementObject Instance { get; private set; }
+    }
+
     /// <summary>
     /// enumerator to represent the quorum for the cluster
     /// </summary>
