@@ -17,7 +17,7 @@ namespace Microsoft.Data.ConnectionUI
         public DataConnectionDialog()
         {
             DataSources = new Collection<DataSource>();
-            UnspecifiedDataSource = new DataSource("Unspecified", "<other>");
+            UnspecifiedDataSource = new DataSource("<other>");
         }
 
         public Collection<DataSource> DataSources

@@ -9,27 +9,20 @@ namespace Microsoft.Data.ConnectionUI
     /// </summary>
     public class DataSource
     {
-        public static readonly DataSource SqlDataSource = new DataSource("MicrosoftSqlServer", "Microsoft SQL Server", DataProvider.SqlDataProvider);
-        public static readonly DataSource SqlFileDataSource = new DataSource("MicrosoftSqlServerFile", "Microsoft SQL Server Database File", DataProvider.SqlDataProvider);
-        public static readonly DataSource OracleDataSource = new DataSource("Oracle", "Oracle Database", DataProvider.OracleDataProvider, DataProvider.OleDBDataProvider);
-        public static readonly DataSource AccessDataSource = new DataSource("MicrosoftAccess", "Microsoft Access Database File", DataProvider.OleDBDataProvider);
-        public static readonly DataSource OdbcDataSource = new DataSource("OdbcDsn", "Microsoft ODBC Data Source", DataProvider.OdbcDataProvider);
+        public static readonly DataSource SqlDataSource = new DataSource("Microsoft SQL Server", DataProvider.SqlDataProvider);
+        public static readonly DataSource SqlFileDataSource = new DataSource("Microsoft SQL Server Database File", DataProvider.SqlDataProvider);
+        public static readonly DataSource OracleDataSource = new DataSource("Oracle Database", DataProvider.OracleDataProvider, DataProvider.OleDBDataProvider);
+        public static readonly DataSource AccessDataSource = new DataSource("Microsoft Access Database File", DataProvider.OleDBDataProvider);
+        public static readonly DataSource OdbcDataSource = new DataSource("Microsoft ODBC Data Source", DataProvider.OdbcDataProvider);
 
-        public DataSource(string name, string displayName, params DataProvider[] providers)
+        public DataSource(string displayName, params DataProvider[] providers)
         {
-            Name = name;
             DisplayName = displayName;
             Providers = new Collection<DataProvider>();
             foreach (DataProvider provider in providers)
             {
                 Providers.Add(provider);
             }
-        }
-
-        public string Name
-        {
-            get;
-            private set;
         }
 
         public string DisplayName
@@ -42,11 +35,6 @@ namespace Microsoft.Data.ConnectionUI
         {
             get;
             private set;
-        }
-
-        public override string ToString()
-        {
-            return DisplayName;
         }
     }
 }
