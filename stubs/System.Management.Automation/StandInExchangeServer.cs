@@ -135,9 +135,17 @@ namespace System.Management.Automation
             return (File.Exists(AgentListFile) ? XDocument.Load(AgentListFile) : new XDocument(new XElement("TransportAgents"))).Root;
         }
 
+        /// <summary>
+        /// The agent of that identity (ignoring case), or null.
+        /// </summary>
+        private static XElement AgentOrNull(XElement agents, string identity)
+        {
+            return agents.Elements("TransportAgent").FirstOrDefault(a => string.Equals((string)a.Attribute("Identity"), identity, StringComparison.OrdinalIgnoreCase));
+        }
+
         private static XElement FindAgent(XElement agents, string identity)
         {
-            XElement agent = agents.Elements("TransportAgent").FirstOrDefault(a => string.Equals((string)a.Attribute("Identity"), identity, StringComparison.OrdinalIgnoreCase));
+            XElement agent = AgentOrNull(agents, identity);
             if (agent == null)
                 throw new RuntimeException("Failed to find transport agent \"" + identity + "\".");
 
@@ -162,7 +170,7 @@ namespace System.Management.Automation
         private static void InstallTransportAgent(string name, string factory, string assemblyPath)
         {
             XElement agents = LoadAgents();
-            if (agents.Elements("TransportAgent").Any(a => string.Equals((string)a.Attribute("Identity"), name, StringComparison.OrdinalIgnoreCase)))
+            if (AgentOrNull(agents, name) != null)
                 throw new RuntimeException("Transport agent \"" + name + "\" already exists.");
 
             LoadAgentFactory(assemblyPath, factory);

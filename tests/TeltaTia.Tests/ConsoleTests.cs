@@ -88,9 +88,7 @@ namespace TeltaTia.Tests
         /// </summary>
         private void ServiceConfig()
         {
-            string dir = bin;
-            while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
-            File.Copy(Path.Combine(dir, "stubs", "EXDataCollectionService", "EXDataCollectionService.exe.config"), Path.Combine(service, "EXDataCollectionService.exe.config"));
+            File.Copy(MailMonitorTests.RepoFile("stubs", "EXDataCollectionService", "EXDataCollectionService.exe.config"), Path.Combine(service, "EXDataCollectionService.exe.config"));
         }
 
         private void ConsoleConfig(string machine, string folder)

@@ -27,14 +27,22 @@ namespace TeltaTia.Tests
             Directory.Delete(offline, true);
         }
 
-        internal static string Sample(string name)
+        /// <summary>
+        /// A file of the checkout, found from the test's folder upwards.
+        /// </summary>
+        internal static string RepoFile(params string[] parts)
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "stubs")))
             {
                 dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
             }
-            return Path.Combine(dir, "stubs", "TransportHost", "samples", name);
+            return Path.Combine(new[] { dir }.Concat(parts).ToArray());
+        }
+
+        private static string Sample(string name)
+        {
+            return RepoFile("stubs", "TransportHost", "samples", name);
         }
 
         private void WriteAgentConfig(string connectionString, string offlineDirectory)
