@@ -5,6 +5,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Configuration;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -205,18 +206,23 @@ namespace TeltaTia
             Collection<PSObject> results = null;
 
             powershell.Commands = cmdLet;
-            results = powershell.Invoke();
-
-            // A new runspace is opened and closed for every cmdlet, and the static powershell
-            // field is null again once the call returns.
-            if (runSpace != null)
+            try
             {
-                powershell.Stop();
-                powershell.Dispose();
-                powershell = null;
+                results = powershell.Invoke();
+            }
+            finally
+            {
+                // A new runspace is opened and closed for every cmdlet, also when the cmdlet
+                // throws, and the static powershell field is null again once the call returns.
+                if (runSpace != null)
+                {
+                    powershell.Stop();
+                    powershell.Dispose();
+                    powershell = null;
 
-                runSpace.Close();
-                runSpace.Dispose();
+                    runSpace.Close();
+                    runSpace.Dispose();
+                }
             }
 
             return results;
@@ -331,7 +337,7 @@ namespace TeltaTia
 
             // When adding any row throws, the table is rebuilt with the same column names but
             // every column typed as string, and mapping restarts from the first result. Rows added
-            // before the failure are dropped with the old table.
+            // before the failure are dropped with the old table. A failure on that retry is thrown.
             bool doNotMapping = false;
             while (true)
             {
@@ -470,6 +476,9 @@ namespace TeltaTia
                         }
                         catch
                         {
+                            // Text columns are the last fallback: a row that fails with them too
+                            // is an error for the caller.
+                            if (doNotMapping) throw;
                             doNotMapping = true;
                             restartMapping = true;
                             break;
@@ -633,12 +642,12 @@ namespace TeltaTia
 
                                 if (!string.IsNullOrEmpty(exVersion))
                                 {
-                                    // The second space-separated token is the number. "Version
-                                    // 14.3 (Build ...)" gives 14.3. If it cannot be parsed the
-                                    // default 6.5 remains.
+                                    // The second space-separated token is the number, read with
+                                    // a dot whatever the culture. "Version 14.3 (Build ...)" gives
+                                    // 14.3. If it cannot be parsed the default 6.5 remains.
                                     string[] ver = exVersion.Split(new char[] { ' ' });
                                     double dbl;
-                                    if (ver.Length > 1 && double.TryParse(ver[1], out dbl)) ExchangeServerVersion = dbl;
+                                    if (ver.Length > 1 && double.TryParse(ver[1], NumberStyles.Float, CultureInfo.InvariantCulture, out dbl)) ExchangeServerVersion = dbl;
                                 }
 
                                 ServerRoles = dt.Rows[0]["ServerRole"] as string;
@@ -726,7 +735,7 @@ namespace TeltaTia
                 this.DistinguishedName = distinguishedName;
                 this.FQDN = fqdName;
                 this.ServerName = (string.IsNullOrEmpty(ExchangeServerName) ? System.Environment.MachineName : ExchangeServerName);
-                txtExchangeVersion.Text = "MS Exchange " + ExchangeProductVersion.ToString() + " " + exVersion.Replace("(", "(" + ServicePack + "-"); ;
+                txtExchangeVersion.Text = "MS Exchange " + ExchangeProductVersion.ToString() + " " + this.EXVersion;
 
                 // The add-in file is chosen from the major version and the service-pack label. If
                 // no label matches, MailMonitorFile stays empty and the unhandled-version message
@@ -762,7 +771,7 @@ namespace TeltaTia
                     btnEnable.Visible = false;
                     btnInstall.Visible = false;
                     txtMessages.Text = "Please, contact Fabrikam support for further instructions.  MS Exchange 2003 needs to be manually installed." +
-                        " " + ExchangeProductVersion.ToString() + " " + exVersion.Replace("(", "(" + ServicePack + "-");
+                        " " + ExchangeProductVersion.ToString() + " " + this.EXVersion;
 
                     return;
                 }
@@ -772,7 +781,7 @@ namespace TeltaTia
                     btnEnable.Visible = false;
                     btnInstall.Visible = false;
                     txtMessages.Text = "Please, contact Fabrikam support for further instructions." +
-                                       " Unhandled Exchange Version: " + ExchangeProductVersion.ToString() + " " + exVersion.Replace("(", "(" + ServicePack + "-");
+                                       " Unhandled Exchange Version: " + ExchangeProductVersion.ToString() + " " + this.EXVersion;
                     return;
                 }
 
@@ -831,7 +840,7 @@ namespace TeltaTia
                         btnEnable.Visible = false;
                         btnInstall.Visible = false;
                         txtMessages.Text = "Please, contact Fabrikam support for further instructions.  MS Exchange 2003 needs to be manually installed." +
-                            " " + ExchangeProductVersion.ToString() + " " + exVersion.Replace("(", "(" + ServicePack + "-");
+                            " " + ExchangeProductVersion.ToString() + " " + this.EXVersion;
                     }
                 }
                 else
@@ -861,16 +870,19 @@ namespace TeltaTia
 
                 string command = "Restart-Service -InputObject MSExchangeTransport";
 
-                Runspace runSpace = RunspaceFactory.CreateRunspace();              
-                runSpace.Open();
+                Collection<PSObject> results;
+                using (Runspace runSpace = RunspaceFactory.CreateRunspace())
+                {
+                    runSpace.Open();
 
-                Pipeline pipeLine = runSpace.CreatePipeline();
-                pipeLine.Commands.AddScript(command);
-                pipeLine.Commands.Add("Out-String");
+                    Pipeline pipeLine = runSpace.CreatePipeline();
+                    pipeLine.Commands.AddScript(command);
+                    pipeLine.Commands.Add("Out-String");
 
-                Collection<PSObject> results = pipeLine.Invoke();
+                    results = pipeLine.Invoke();
 
-                runSpace.Close();
+                    runSpace.Close();
+                }
 
                 StringBuilder stringBuilder = new StringBuilder();
                 foreach (PSObject obj in results)

@@ -70,9 +70,13 @@ namespace TeltaTia
                 
                 if(this.PrevSelectedRow != null)
                 {
-                    // Setting Selected raises SelectionChanged again; that pass sees an enabled
-                    // item and records it as PrevSelectedRow.
-                    this.PrevSelectedRow.Selected = true;
+                    // The selection is cleared first, so with multi-select on the disabled row
+                    // does not stay selected. Clearing raises SelectionChanged, which resets
+                    // PrevSelectedRow, so the row is kept aside. Setting Selected raises it again;
+                    // that pass sees an enabled item and records it as PrevSelectedRow.
+                    DataGridViewRow fallback = this.PrevSelectedRow;
+                    this.ClearSelection();
+                    fallback.Selected = true;
                 }
             }
             else

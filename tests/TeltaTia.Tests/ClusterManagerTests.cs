@@ -282,6 +282,34 @@ namespace TeltaTia.Tests
             }
         }
 
+        [Fact]
+        public void Watcher_StopsWithoutCrashOrHang_WhenClusterUnreachableOrDisabledFromItsHandler()
+        {
+            // An unreachable cluster ends the watcher thread, not the process.
+            using (CM unreachable = new CM { Machine = "NOSUCH" })
+            {
+                unreachable.EnableWatcherGroupStateChange();
+                Thread.Sleep(500);
+                unreachable.DisableWatcherGroupStateChange(100);
+            }
+
+            // Disable called by a handler on the watcher thread itself returns.
+            using (CM cm = Connected())
+            using (ManualResetEvent returned = new ManualResetEvent(false))
+            {
+                cm.OnResourceStateChange += (sender, e) =>
+                {
+                    cm.DisableWatcherResourceStateChange(100);
+                    returned.Set();
+                };
+                cm.EnableWatcherResourceStateChange();
+                Thread.Sleep(1000);
+                cm.TakeResourceOffline("Disk R:");
+
+                Assert.True(returned.WaitOne(5000));
+            }
+        }
+
         #endregion
 
         #region Helpers

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Configuration;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
@@ -189,6 +190,23 @@ namespace TeltaTia.Tests
         }
 
         [Fact]
+        public void PanelReadsVersionNumberWhateverTheCulture()
+        {
+            CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                MainForm form = Open();
+
+                Assert.Equal("MailMonitor2010SP3.dll", Path.GetFileName(Field<string>(Panel(form), "MailMonitorFile").Replace('\\', '/')));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void PanelTellsExchange2003ToBeInstalledByHand()
         {
             XElement repository = XElement.Load(Path.Combine(bin, "wmi-repository.xml"));
@@ -226,7 +244,7 @@ namespace TeltaTia.Tests
 
         [Theory]
         [InlineData("Version 14.3 (Build 123.4)", "MailMonitor2010SP3.dll' cannot be found.")]
-        [InlineData("Version 15.1 (Build 225.42)", "Unhandled Exchange Version: 2013 Version 15.1 (-Build 225.42)")]
+        [InlineData("Version 15.1 (Build 225.42)", "Unhandled Exchange Version: 2013 Version 15.1 (Build 225.42)")]
         public void PanelTellsWhenNoAddInFits(string version, string message)
         {
             Server(version, true, true);
@@ -263,6 +281,20 @@ namespace TeltaTia.Tests
             Assert.Equal("TeltaTia.MailMonitor", (string)agent.Attribute("TransportAgentFactory"));
             Assert.Equal("Uninstall/Disable", Buttons(form));
             Assert.Contains(boxes.Texts, t => t.StartsWith("The Mail Monitoring Agent is been installed."));
+        }
+
+        [Fact]
+        public void CmdLetThatThrowsStillClosesItsRemoteSession()
+        {
+            Installed(true);
+            Dictionary<string, object> parameters = new Dictionary<string, object>
+            {
+                { "Name", "EssMailAgent" }, { "TransportAgentFactory", "TeltaTia.MailMonitor" }, { "AssemblyPath", Path.Combine(service, "MailMonitor", "MailMonitor.dll") }
+            };
+
+            Assert.Throws<RuntimeException>(() => MailMonitoringUserControl.ExecuteCmdLet("EXCH01", false, false, "Install-TransportAgent", parameters));
+
+            Assert.Null(typeof(MailMonitoringUserControl).GetField("powershell", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
         }
 
         [Fact]
@@ -380,6 +412,11 @@ namespace TeltaTia.Tests
             // ...or, with none (SelectRow clears the selection first), to the first enabled row.
             menu.SelectRow(0);
             Assert.Equal("Item 1", menu.SelectedItem.Text);
+
+            // With multi-select on, the grid's default, the disabled row does not stay selected.
+            menu.MultiSelect = true;
+            menu.SelectRow(0);
+            Assert.Equal(new[] { "Item 1" }, menu.SelectedRows.Cast<DataGridViewRow>().Select(r => ((DataGridMenuItem)r.DataBoundItem).Text));
         }
 
         #endregion
@@ -425,6 +462,15 @@ namespace TeltaTia.Tests
 
             Assert.All(dt.Columns.Cast<DataColumn>(), c => Assert.Equal(typeof(string), c.DataType));
             Assert.Equal(new[] { "5", "many" }, dt.Rows.Cast<DataRow>().Select(r => (string)r["Count"]));
+
+            // A row that fails with text columns too, here one with more properties than the
+            // first, is thrown rather than retried forever.
+            Collection<PSObject> longer = new Collection<PSObject> { Row("Name", "a"), Row("Name", "b", "Extra", "x") };
+            Exception thrown = null;
+            System.Threading.Thread mapping = new System.Threading.Thread(() => thrown = Record.Exception(() => MailMonitoringUserControl.GetDataTableFromPSObjects(longer, "Get-Thing", false, false))) { IsBackground = true };
+            mapping.Start();
+            Assert.True(mapping.Join(5000));
+            Assert.IsType<IndexOutOfRangeException>(thrown);
         }
 
         [Theory]

@@ -109,7 +109,8 @@ namespace TeltaTia.ClusterManager
         /// </summary>
         public void Dispose()
         {
-            // Dispose blocks the same way Disconnect does, until every watcher thread has stopped.
+            // Dispose blocks the same way Disconnect does, until every watcher thread has stopped or
+            // its Disable wait has run out.
             Disconnect();
         }
 
@@ -562,9 +563,10 @@ namespace TeltaTia.ClusterManager
 
             try
             {
-                // The class path is built from Scope as a plain string, so this call does not use
-                // the credentials and authority that GetScope applies.
-                ManagementClass instance = new ManagementClass(Scope + ":MSCluster_Resource");
+                // The class is bound through GetScope, so it uses the credentials and authority
+                // that the queries use.
+                ManagementClass instance = new ManagementClass(GetScope(Scope, Domain, Machine, Username, Password, Authentication),
+                    new ManagementPath("MSCluster_Resource"), null);
                 using (ManagementBaseObject inParams = instance.GetMethodParameters("CreateResource"))
                 {
 
@@ -831,7 +833,7 @@ namespace TeltaTia.ClusterManager
                 List<ClusterResource> listResources = new List<ClusterResource>();
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope,
                     new ObjectQuery("SELECT * FROM MSCluster_ResourceToDependentResource WHERE " + 
-                    "Antecedent = \"MSCluster_Resource.Name='" + resourceName + "'\""));
+                    "Antecedent = \"MSCluster_Resource.Name='" + resourceName.Replace(@"\", @"\\").Replace("'", @"\'") + "'\""));
 
                 List<ManagementObject> objs = GetManagementObjectCollection(searcher);
                 foreach (ManagementObject obj in objs)
@@ -871,7 +873,7 @@ namespace TeltaTia.ClusterManager
                 List<string> listResources = new List<string>();
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope,
                     new ObjectQuery("SELECT * FROM MSCluster_ResourceToDependentResource WHERE " +
-                    "Antecedent = \"MSCluster_Resource.Name='" + resourceName + "'\""));
+                    "Antecedent = \"MSCluster_Resource.Name='" + resourceName.Replace(@"\", @"\\").Replace("'", @"\'") + "'\""));
 
                 List<ManagementObject> objs = GetManagementObjectCollection(searcher);
                 foreach (ManagementObject obj in objs)
@@ -1046,7 +1048,7 @@ namespace TeltaTia.ClusterManager
                 List<ClusterNode> listNodes = new List<ClusterNode>();
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope,
                     new ObjectQuery("SELECT * FROM MSCluster_ResourceToPossibleOwner " + 
-                    " WHERE GroupComponent = \"MSCluster_Resource.Name='" + resourceName + "'\""));
+                    " WHERE GroupComponent = \"MSCluster_Resource.Name='" + resourceName.Replace(@"\", @"\\").Replace("'", @"\'") + "'\""));
 
                 List<ManagementObject> objs = GetManagementObjectCollection(searcher);
                 foreach (ManagementObject obj in objs)
@@ -1085,7 +1087,7 @@ namespace TeltaTia.ClusterManager
                 List<string> listNames = new List<string>();
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope,
                     new ObjectQuery("SELECT * FROM MSCluster_ResourceToPossibleOwner " +
-                    " WHERE GroupComponent = \"MSCluster_Resource.Name='" + resourceName + "'\""));
+                    " WHERE GroupComponent = \"MSCluster_Resource.Name='" + resourceName.Replace(@"\", @"\\").Replace("'", @"\'") + "'\""));
 
                 List<ManagementObject> objs = GetManagementObjectCollection(searcher);
                 foreach (ManagementObject obj in objs)
@@ -1180,13 +1182,10 @@ namespace TeltaTia.ClusterManager
             // The thread only sees this flag between waits. Callers must not assume the thread
             // stops at once.
             _abortThreadResourceStateChange = true;
-            // Blocks until the worker reaches Stopped. The timeOutWatcher argument is not read, so
-            // the wait lasts as long as the worker takes to finish its current wait, which is
-            // about one second at most.
-            while (_threadResourceStateChange.ThreadState != ThreadState.Stopped)
-            {
-                Thread.Sleep(100);
-            }
+            // Blocks until the worker stops, which it does at the end of its current wait of one
+            // second at most, and no more than timeOutWatcher milliseconds longer, so a blocked
+            // handler, or a call from a handler on the watcher thread, does not hold it forever.
+            _threadResourceStateChange.Join(1000 + timeOutWatcher);
             _threadResourceStateChange = null;
         }
 
@@ -1224,10 +1223,7 @@ namespace TeltaTia.ClusterManager
             }
 
             _abortThreadGroupStateChange = true;
-            while (_threadGroupStateChange.ThreadState != ThreadState.Stopped)
-            {
-                Thread.Sleep(100);
-            }
+            _threadGroupStateChange.Join(1000 + timeOutWatcher);
             _threadGroupStateChange = null;
         }
 
@@ -1263,10 +1259,7 @@ namespace TeltaTia.ClusterManager
             }
 
             _abortThreadObjectAdd = true;
-            while (_threadObjectAdd.ThreadState != ThreadState.Stopped)
-            {
-                Thread.Sleep(100);
-            }
+            _threadObjectAdd.Join(1000 + timeOutWatcher);
             _threadObjectAdd = null;
         }
 
@@ -1302,10 +1295,7 @@ namespace TeltaTia.ClusterManager
             }
 
             _abortThreadObjectRemove = true;
-            while (_threadClusterObjectRemove.ThreadState != ThreadState.Stopped)
-            {
-                Thread.Sleep(100);
-            }
+            _threadClusterObjectRemove.Join(1000 + timeOutWatcher);
             _threadClusterObjectRemove = null;
         }
 
@@ -1362,9 +1352,16 @@ namespace TeltaTia.ClusterManager
             // while the thread notices its flag.
             TimeSpan timeOutWatcher = new TimeSpan(0, 0, 0, 1);
             // Each watcher thread builds and connects its own scope. When the cluster cannot be
-            // reached, the exception escapes on this background thread and is not seen by the
-            // caller of Enable.
-            ManagementScope scope = GetScope(Scope, Domain, Machine, Username, Password, Authentication);
+            // reached, the thread ends without watching; the caller of Enable does not see it.
+            ManagementScope scope;
+            try
+            {
+                scope = GetScope(Scope, Domain, Machine, Username, Password, Authentication);
+            }
+            catch
+            {
+                return;
+            }
             ManagementEventWatcher watcher = GetEventResourceStateChange(scope);
             while (!_abortThreadResourceStateChange)
             {
@@ -1404,7 +1401,15 @@ namespace TeltaTia.ClusterManager
         private void ThreadWatcherGroupStateChange()
         {
             TimeSpan timeOutWatcher = new TimeSpan(0, 0, 0, 1);
-            ManagementScope scope = GetScope(Scope, Domain, Machine, Username, Password, Authentication);
+            ManagementScope scope;
+            try
+            {
+                scope = GetScope(Scope, Domain, Machine, Username, Password, Authentication);
+            }
+            catch
+            {
+                return;
+            }
             ManagementEventWatcher watcher = GetEventGroupStateChange(scope);
             while (!_abortThreadGroupStateChange)
             {
@@ -1437,7 +1442,15 @@ namespace TeltaTia.ClusterManager
         private void ThreadWatcherObjectAdd()
         {
             TimeSpan timeOutWatcher = new TimeSpan(0, 0, 0, 1);
-            ManagementScope scope = GetScope(Scope, Domain, Machine, Username, Password, Authentication);
+            ManagementScope scope;
+            try
+            {
+                scope = GetScope(Scope, Domain, Machine, Username, Password, Authentication);
+            }
+            catch
+            {
+                return;
+            }
             ManagementEventWatcher watcher = GetEventClusterObjectAdd(scope);
             while (!_abortThreadObjectAdd)
             {
@@ -1467,7 +1480,15 @@ namespace TeltaTia.ClusterManager
         private void ThreadWatcherObjectRemove()
         {
             TimeSpan timeOutWatcher = new TimeSpan(0, 0, 0, 1);
-            ManagementScope scope = GetScope(Scope, Domain, Machine, Username, Password, Authentication);
+            ManagementScope scope;
+            try
+            {
+                scope = GetScope(Scope, Domain, Machine, Username, Password, Authentication);
+            }
+            catch
+            {
+                return;
+            }
             ManagementEventWatcher watcher = GetEventClusterObjectRemove(scope);
             while (!_abortThreadObjectRemove)
             {

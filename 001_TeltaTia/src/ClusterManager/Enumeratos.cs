@@ -6,10 +6,9 @@ namespace TeltaTia.ClusterManager
     public enum StateNetwork : int
     {
         /// <summary>
-        /// Unknown and Down both equal 1, so a network reported as Down formats as whichever name
-        /// the runtime picks, and a switch cannot hold cases for both.
+        /// Only the unknown state is negative; Down is 1.
         /// </summary>
-        Unknown = 1,
+        Unknown = -1,
         /// <summary>
         /// Unavailable is 0, so a default StateNetwork is Unavailable.
         /// </summary>
