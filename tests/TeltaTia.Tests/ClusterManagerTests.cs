@@ -323,7 +323,7 @@ namespace TeltaTia.Tests
                 Assert.Equal(new[] { "ShareName", "Path", "MaxUsers" }, props.PropertyData.Select(p => p.Name));
                 props.SetPropertyValue("sharename", "docs");
                 props.SetPropertyValue("NoSuchProperty", "x");
-                ManagementBaseObject converted = ClusterPrivateProperties.ConvertToManagemenBaseObject(props);
+                ManagementBaseObject converted = ClusterPrivateProperties.ConvertToManagementBaseObject(props);
                 Assert.Equal("docs", converted["ShareName"]);
                 Assert.Equal(100u, converted["MaxUsers"]);
                 // A node has no PrivateProperties.

@@ -1669,12 +1669,12 @@ namespace TeltaTia.ClusterManager
             // Reading Count enumerates the results once to size the list. The foreach then reads
             // the collection again.
             ManagementObjectCollection queryCollection = searcher.Get();
-            List<ManagementObject> weekX = new List<ManagementObject>(queryCollection.Count);
+            List<ManagementObject> objects = new List<ManagementObject>(queryCollection.Count);
             foreach (ManagementObject mo in queryCollection)
             {
-                weekX.Add(mo);
+                objects.Add(mo);
             }
-            return weekX;
+            return objects;
         }
 
         /// <summary>
@@ -1717,13 +1717,13 @@ namespace TeltaTia.ClusterManager
             }
         }
 
-        public static TU[] GetPropertyArrayEnum<T, TU>(ManagementBaseObject queryObj, string namePropertye)
+        public static TU[] GetPropertyArrayEnum<T, TU>(ManagementBaseObject queryObj, string propertyName)
         {
             List<TU> lstStatus = new List<TU>();
             try
             {
                 // Each item of the T[] property is mapped to TU as GetPropertyEnum maps one value.
-                foreach (T value in GetPropertyValue<T[]>(queryObj, namePropertye))
+                foreach (T value in GetPropertyValue<T[]>(queryObj, propertyName))
                 {
                     lstStatus.Add((TU)System.Enum.ToObject(typeof(TU), value));
                 }

@@ -87,8 +87,8 @@ namespace TeltaTia.ClusterManager
         }
 
         /// <summary>
-        /// Disposes the wrapped instance, so it must not be used after
-        /// ConvertToManagemenBaseObject's result is still needed.
+        /// Disposes the wrapped instance, so it must not be called while
+        /// ConvertToManagementBaseObject's result is still needed.
         /// </summary>
         public void Dispose()
         {
@@ -102,7 +102,7 @@ namespace TeltaTia.ClusterManager
 
         #region static methods
 
-        public static ManagementBaseObject ConvertToManagemenBaseObject(ClusterPrivateProperties clsprop)
+        public static ManagementBaseObject ConvertToManagementBaseObject(ClusterPrivateProperties clsprop)
         {
             // Returns the same wrapped instance, not a copy; a null Instance throws on the first
             // property write.
