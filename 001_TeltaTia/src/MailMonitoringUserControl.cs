@@ -178,8 +178,6 @@ namespace TeltaTia
 
             PSCommand cmdLet = new PSCommand();
 
-            cmdLet = new PSCommand();
-
             cmdLet.AddCommand(CmdLet);
 
             if (Parameters != null && Parameters.Count > 0)
@@ -381,7 +379,7 @@ namespace TeltaTia
                                 }
                                 else if (column.Value is bool)
                                 {
-                                    cells[colIndex] = (bool)column.Value;
+                                    cells[colIndex] = column.Value;
                                 }
                                 else if (DoubleNumberColumn.Contains(colIndex))
                                 {
@@ -400,47 +398,47 @@ namespace TeltaTia
                                 }
                                 else if (column.Value is byte[])
                                 {
-                                    cells[colIndex] = (byte[])column.Value;
+                                    cells[colIndex] = column.Value;
                                 }
                                 else if (column.Value is int)
                                 {
-                                    cells[colIndex] = (int)column.Value;
+                                    cells[colIndex] = column.Value;
                                 }
                                 else if (column.Value is long)
                                 {
-                                    cells[colIndex] = (long)column.Value;
+                                    cells[colIndex] = column.Value;
                                 }
                                 else if (column.Value is uint)
                                 {
-                                    cells[colIndex] = (uint)column.Value;
+                                    cells[colIndex] = column.Value;
                                 }
                                 else if (column.Value is ulong)
                                 {
-                                    cells[colIndex] = (ulong)column.Value;
+                                    cells[colIndex] = column.Value;
                                 }
                                 else if (column.Value is short)
                                 {
-                                    cells[colIndex] = (short)column.Value;
+                                    cells[colIndex] = column.Value;
                                 }
                                 else if (column.Value is byte)
                                 {
-                                    cells[colIndex] = (byte)column.Value;
+                                    cells[colIndex] = column.Value;
                                 }
                                 else if (column.Value is float)
                                 {
-                                    cells[colIndex] = (float)column.Value;
+                                    cells[colIndex] = column.Value;
                                 }
                                 else if (column.Value is double)
                                 {
-                                    cells[colIndex] = (double)column.Value;
+                                    cells[colIndex] = column.Value;
                                 }
                                 else if (column.Value is DateTime)
                                 {
-                                    cells[colIndex] = (DateTime)column.Value;
+                                    cells[colIndex] = column.Value;
                                 }
                                 else if (column.Value is string)
                                 {
-                                    cells[colIndex] = (string)column.Value;
+                                    cells[colIndex] = column.Value;
                                 }
                                 else if (column.Value is PSObject)
                                 {
@@ -448,7 +446,7 @@ namespace TeltaTia
                                 }
                                 else if (column.Value is Guid)
                                 {
-                                    cells[colIndex] = (Guid)column.Value;
+                                    cells[colIndex] = column.Value;
                                 }
                                 else if (BaseValueTypeColumn.Contains(colIndex))
                                 {
@@ -586,8 +584,7 @@ namespace TeltaTia
                 managementScope = new ManagementScope("\\\\" + ExchangeServer + "\\root\\cimv2");
                 managementScope.Connect();
 
-                string str = "SELECT DNSHostName,Domain FROM Win32_ComputerSystem";
-                ObjectQuery query = new ObjectQuery(str);
+                ObjectQuery query = new ObjectQuery("SELECT DNSHostName,Domain FROM Win32_ComputerSystem");
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(managementScope, query);
                 ManagementObjectCollection queryCollection = searcher.Get();
                 string hostname = "", domain = "";
@@ -633,12 +630,11 @@ namespace TeltaTia
                         {
                             try
                             {
-                                object myObject = dt.Rows[0]["Edition"];
+                                object edition = dt.Rows[0]["Edition"];
                                 object site = dt.Rows[0]["Site"];
                                 ExchangeServerName = dt.Rows[0]["Name"] as string;
                                 distinguishedName = dt.Rows[0]["DistinguishedName"] as string;
                                 fqdName = dt.Rows[0]["Fqdn"] as string;
-                                exVersion = dt.Rows[0]["AdminDisplayVersion"] as string;
 
                                 if (!string.IsNullOrEmpty(exVersion))
                                 {
@@ -803,12 +799,12 @@ namespace TeltaTia
                             // of the "EssMailAgent" row.
                             foreach (DataRow row in dt.Rows)
                             {
-                                ExchangeServerName = row["Identity"] as string;
+                                string agentName = row["Identity"] as string;
                                 Enabled = (bool)row["Enabled"];
                                 // This agent name must match the Name given by
                                 // Install-TransportAgent and the Identity used by Enable, Disable
                                 // and Uninstall.
-                                if (ExchangeServerName == "EssMailAgent")
+                                if (agentName == "EssMailAgent")
                                 {
                                     GotIt = true;
                                     break;
