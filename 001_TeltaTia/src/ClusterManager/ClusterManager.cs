@@ -1185,7 +1185,7 @@ namespace TeltaTia.ClusterManager
             // Blocks until the worker stops, which it does at the end of its current wait of one
             // second at most, and no more than timeOutWatcher milliseconds longer, so a blocked
             // handler, or a call from a handler on the watcher thread, does not hold it forever.
-            _threadResourceStateChange.Join(1000 + timeOutWatcher);
+            _threadResourceStateChange.Join(WatcherWaitMilliseconds + timeOutWatcher);
             _threadResourceStateChange = null;
         }
 
@@ -1223,7 +1223,7 @@ namespace TeltaTia.ClusterManager
             }
 
             _abortThreadGroupStateChange = true;
-            _threadGroupStateChange.Join(1000 + timeOutWatcher);
+            _threadGroupStateChange.Join(WatcherWaitMilliseconds + timeOutWatcher);
             _threadGroupStateChange = null;
         }
 
@@ -1259,7 +1259,7 @@ namespace TeltaTia.ClusterManager
             }
 
             _abortThreadObjectAdd = true;
-            _threadObjectAdd.Join(1000 + timeOutWatcher);
+            _threadObjectAdd.Join(WatcherWaitMilliseconds + timeOutWatcher);
             _threadObjectAdd = null;
         }
 
@@ -1295,7 +1295,7 @@ namespace TeltaTia.ClusterManager
             }
 
             _abortThreadObjectRemove = true;
-            _threadClusterObjectRemove.Join(1000 + timeOutWatcher);
+            _threadClusterObjectRemove.Join(WatcherWaitMilliseconds + timeOutWatcher);
             _threadClusterObjectRemove = null;
         }
 
@@ -1350,7 +1350,7 @@ namespace TeltaTia.ClusterManager
         {
             // This is the per-wait timeout of one second. It bounds how long a disable call blocks
             // while the thread notices its flag.
-            TimeSpan timeOutWatcher = new TimeSpan(0, 0, 0, 1);
+            TimeSpan timeOutWatcher = TimeSpan.FromMilliseconds(WatcherWaitMilliseconds);
             // Each watcher thread builds and connects its own scope. When the cluster cannot be
             // reached, the thread ends without watching; the caller of Enable does not see it.
             ManagementScope scope;
@@ -1400,7 +1400,7 @@ namespace TeltaTia.ClusterManager
         /// </summary>
         private void ThreadWatcherGroupStateChange()
         {
-            TimeSpan timeOutWatcher = new TimeSpan(0, 0, 0, 1);
+            TimeSpan timeOutWatcher = TimeSpan.FromMilliseconds(WatcherWaitMilliseconds);
             ManagementScope scope;
             try
             {
@@ -1441,7 +1441,7 @@ namespace TeltaTia.ClusterManager
         /// </summary>
         private void ThreadWatcherObjectAdd()
         {
-            TimeSpan timeOutWatcher = new TimeSpan(0, 0, 0, 1);
+            TimeSpan timeOutWatcher = TimeSpan.FromMilliseconds(WatcherWaitMilliseconds);
             ManagementScope scope;
             try
             {
@@ -1479,7 +1479,7 @@ namespace TeltaTia.ClusterManager
         /// </summary>
         private void ThreadWatcherObjectRemove()
         {
-            TimeSpan timeOutWatcher = new TimeSpan(0, 0, 0, 1);
+            TimeSpan timeOutWatcher = TimeSpan.FromMilliseconds(WatcherWaitMilliseconds);
             ManagementScope scope;
             try
             {
@@ -1511,6 +1511,11 @@ namespace TeltaTia.ClusterManager
             watcher.Stop();
             watcher.Dispose();
         }
+
+        /// <summary>
+        /// How long each watcher thread waits for one event before it checks its stop flag again.
+        /// </summary>
+        private const int WatcherWaitMilliseconds = 1000;
 
         private Thread _threadObjectAdd;
         private bool _abortThreadObjectAdd = false;
